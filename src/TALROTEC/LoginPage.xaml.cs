@@ -54,7 +54,7 @@ namespace TALROTEC
                     MessageBox.Show(json.message);
                     return;
                 }
-                (Window.GetWindow(this) as MainWindow).LoginUId = json.data["u_id"];
+                (Window.GetWindow(this) as MainWindow).LoginUId = ((dynamic)json.data)["u_id"];
 
                 NavigationService.Navigate(new MainPage());
             }

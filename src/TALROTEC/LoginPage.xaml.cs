@@ -24,6 +24,7 @@ namespace TALROTEC
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            lbIP.Content = (Window.GetWindow(this) as MainWindow).IP;
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

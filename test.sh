@@ -4,9 +4,26 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v mono >/dev/null; then
+if ! command -v mono >/dev/null || ! command -v openssl >/dev/null; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
+    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete openssl
 fi
+
+# The stand-in for the campus web service (stubs/campus_service.py) answers for its host name on
+# this machine, with a self-signed certificate that the machine (and so Mono) trusts.
+host=software.campus.example
+grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
+tls=$(mktemp -d)
+openssl req -x509 -newkey rsa:2048 -nodes -days 7 -subj "/CN=$host" -addext "subjectAltName=DNS:$host" \
+    -keyout "$tls/key.pem" -out "$tls/cert.pem" 2>/dev/null
+cp "$tls/cert.pem" "/usr/local/share/ca-certificates/$host.crt"
+update-ca-certificates >/dev/null
+python3 stubs/campus_service.py "$tls/cert.pem" "$tls/key.pem" &
+server=$!
+trap 'kill $server; rm -rf "$tls"' EXIT
+for i in $(seq 50); do
+    (echo >/dev/tcp/127.0.0.1/443) 2>/dev/null && break
+    sleep 0.2
+done
 
 dotnet test tests/TALROTEC.Tests

@@ -13,17 +13,20 @@ fi
 # this machine, with a self-signed certificate that the machine (and so Mono) trusts.
 host=software.campus.example
 grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
-tls=$(mktemp -d)
-openssl req -x509 -newkey rsa:2048 -nodes -days 7 -subj "/CN=$host" -addext "subjectAltName=DNS:$host" \
-    -keyout "$tls/key.pem" -out "$tls/cert.pem" 2>/dev/null
-cp "$tls/cert.pem" "/usr/local/share/ca-certificates/$host.crt"
-update-ca-certificates >/dev/null
-python3 stubs/campus_service.py "$tls/cert.pem" "$tls/key.pem" &
+crt=/usr/local/share/ca-certificates/$host.crt
+key=/etc/ssl/private/$host.key
+if [ ! -f "$key" ] || ! openssl x509 -checkend 86400 -noout -in "$crt" >/dev/null 2>&1; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$host" -addext "subjectAltName=DNS:$host" \
+        -keyout "$key" -out "$crt" 2>/dev/null
+    update-ca-certificates >/dev/null
+fi
+python3 stubs/campus_service.py "$crt" "$key" &
 server=$!
-trap 'kill $server; rm -rf "$tls"' EXIT
+trap 'kill $server' EXIT
 for i in $(seq 50); do
     (echo >/dev/tcp/127.0.0.1/443) 2>/dev/null && break
     sleep 0.2
 done
 
-dotnet test tests/TALROTEC.Tests
+# The stand-ins for cmd.exe, cscript, slmgr.vbs and ospp.vbs are found on PATH.
+PATH="$PWD/stubs:$PATH" dotnet test tests/TALROTEC.Tests

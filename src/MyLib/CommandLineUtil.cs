@@ -60,6 +60,7 @@ namespace MyLib
             using (var proc = CreateCommandProcess("cmd.exe"))
             {
                 proc.Start();
+                proc.BeginErrorReadLine();
                 proc.StandardInput.WriteLine(command);
                 foreach (var s in commands)
                 {
@@ -81,9 +82,11 @@ namespace MyLib
             using (proc)
             {
                 proc.Start();
+                proc.BeginErrorReadLine();
                 if (inputs != null)
                     foreach (var s in inputs)
                         proc.StandardInput.WriteLine(s);
+                proc.StandardInput.Close();
                 var output = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
                 return output;
@@ -96,24 +99,36 @@ namespace MyLib
             {
                 var sb = new StringBuilder("");
                 proc.Start();
+                proc.BeginErrorReadLine();
                 if (inputs != null)
                     foreach (var s in inputs)
                         proc.StandardInput.WriteLine(s);
+                proc.StandardInput.Close();
                 // Output is read one line at a time while the process runs, and each line goes to
-                // both the buffer and the callback; cancellation is checked before each read.
+                // both the buffer and the callback; cancellation is checked before each read, ends a
+                // read that waits, and kills the process.
+                var cancelled = Task.Delay(Timeout.Infinite, cancellation?.Token ?? CancellationToken.None);
                 while (!proc.HasExited)
                 {
                     if (cancellation?.Token.IsCancellationRequested == true)
                     {
+                        proc.Kill();
+                        proc.WaitForExit();
                         var s = $"非同步作業已取消 Asynchronous operation has been canceled";
                         sb.AppendLine(s);
                         updateOutputLine?.Invoke(s + Environment.NewLine);
                         return sb.ToString();
                     }
-                    var line = await proc.StandardOutput.ReadLineAsync();
+                    var read = proc.StandardOutput.ReadLineAsync();
+                    if (await Task.WhenAny(read, cancelled) != read)
+                        continue;
+                    var line = await read;
+                    if (line == null)
+                        break;
                     sb.AppendLine(line);
                     updateOutputLine?.Invoke(line + Environment.NewLine);
                 }
+                proc.WaitForExit();
                 // After exit, any output still in the stream is read in one piece and appended.
                 var s2 = proc.StandardOutput.ReadToEnd();
                 if (!string.IsNullOrEmpty(s2))

@@ -15,7 +15,7 @@ namespace TALROTEC
     {
         private MainWindow mainWindow;
 
-        private string kmsHost = "kms.campus.example";
+        private string kmsHost = ProjUtil.KMS_HOST;
 
         public MainPage()
         {
@@ -74,7 +74,7 @@ namespace TALROTEC
                 }
                 else
                 {
-                    kmsHost = "software.campus.example";
+                    kmsHost = ProjUtil.PROXY_KMS_HOST;
                     txtOutput.Text += "您已登入，防火牆已開放，請在5分之內進行啟用流程。You are logged in, the firewall is open, please apply the activation process within 5 minutes.\n";
                 }
                 txtOutput.Text += "\n請先勾選要啟用的產品，再點選「啟用」按鈕即可。Please check the products to be activated, and then click the \"Activate\" button.\n\n";

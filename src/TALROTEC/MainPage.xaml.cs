@@ -89,17 +89,14 @@ namespace TALROTEC
         private async Task<bool> activateWindows()
         {
             appendLine("Windows啟用中… / Windows Activating...");
-            string slmgrPath = null;
-
-            slmgrPath = await Task.Run<string>(() => ProjUtil.FindSlmgr());
+            string slmgrPath = await Task.Run<string>(() => ProjUtil.FindSlmgr());
             if (string.IsNullOrEmpty(slmgrPath))
             {
                 appendLine("找不到slmgr.vbs。Can't find slmgr.vbs.");
                 return false;
             }
 
-            string resultMsg = "";
-            resultMsg = await Task.Run<string>(() => ProjUtil.SetWindowsKmsHost(slmgrPath, kmsHost));
+            string resultMsg = await Task.Run<string>(() => ProjUtil.SetWindowsKmsHost(slmgrPath, kmsHost));
 
             if (resultMsg.IndexOf("服務電腦名稱已成功設定為") == -1 && resultMsg.IndexOf("Key Management Service machine name set to") == -1)
             {
@@ -121,16 +118,14 @@ namespace TALROTEC
         public async Task<bool> activateOffice()
         {
             appendLine("Office啟用中… / Office Activating...");
-            string osppPath = null;
-            osppPath = await Task.Run<string>(() => ProjUtil.FindOspp());
+            string osppPath = await Task.Run<string>(() => ProjUtil.FindOspp());
             if (string.IsNullOrEmpty(osppPath))
             {
                 appendLine("找不到ospp.vbs。Can't find ospp.vbs.");
                 return false;
             }
 
-            string resultMsg = "";
-            resultMsg = await Task.Run<string>(() => ProjUtil.SetOfficeKmsHost(osppPath, kmsHost));
+            string resultMsg = await Task.Run<string>(() => ProjUtil.SetOfficeKmsHost(osppPath, kmsHost));
 
             if (resultMsg.IndexOf("Successfully applied setting.") == -1)
             {

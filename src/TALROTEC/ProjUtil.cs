@@ -131,8 +131,7 @@ namespace TALROTEC
             json = json.Replace("\\\\n", "\\n");
 
             JavaScriptSerializer deserializer = new JavaScriptSerializer();
-            var obj = deserializer.Deserialize<ResponseJson>(json);
-            return obj;
+            return deserializer.Deserialize<ResponseJson>(json);
         }
 
         public static async Task<ResponseJson> OuterLogin(string u_id, string password)
@@ -150,8 +149,7 @@ namespace TALROTEC
             
 
             JavaScriptSerializer deserializer = new JavaScriptSerializer();
-            var obj = deserializer.Deserialize<ResponseJson>(json);
-            return obj;
+            return deserializer.Deserialize<ResponseJson>(json);
         }
 
         public static string FindSlmgr()
@@ -162,12 +160,11 @@ namespace TALROTEC
                 string[] diskLetters = { "C", "D", "E" };
 
                 // 有可能昰在installation mode, 有可能安裝時用的drive letter是其它的, X?
-                foreach (string vbsDir in diskLetters.Select(disk => @"" + disk + @":\Windows\System32"))
+                foreach (string vbsDir in diskLetters.Select(disk => disk + @":\Windows\System32"))
                 {
                     if (Directory.Exists(vbsDir))
                     {
-                        string vbsPath = "";
-                        vbsPath = Path.Combine(vbsDir, fileName);
+                        string vbsPath = Path.Combine(vbsDir, fileName);
                         if (File.Exists(vbsPath))
                         {
                             return vbsPath;
@@ -178,7 +175,7 @@ namespace TALROTEC
                 // 如果windows在installation mode, 安裝盤號不確定, 所以必須純暴力找路徑
                 foreach (string diskLetter in diskLetters)
                 {
-                    string path = FileSystemUtil.EnumerateFilesRecursive(@"" + diskLetter + @":\", fileName).FirstOrDefault();
+                    string path = FileSystemUtil.EnumerateFilesRecursive(diskLetter + @":\", fileName).FirstOrDefault();
                     if (path != null)
                     {
                         return path;
@@ -193,14 +190,12 @@ namespace TALROTEC
 
         public static string SetWindowsKmsHost(string slmgrPath, string kmsHost)
         {
-            string result = CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", slmgrPath, "/skms", kmsHost));
-            return result;
+            return CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", slmgrPath, "/skms", kmsHost));
         }
 
         public static string ActivateWindows(string slmgrPath)
         {
-            string result = CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", slmgrPath, "/ato"));
-            return result;
+            return CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", slmgrPath, "/ato"));
         }
 
         public static string FindOspp()
@@ -233,7 +228,7 @@ namespace TALROTEC
                 // Powerful search, search entire root drive
                 foreach (string diskLetter in diskLetters)
                 {
-                    string path = FileSystemUtil.EnumerateFilesRecursive(@"" + diskLetter + @":\", fileName).FirstOrDefault();
+                    string path = FileSystemUtil.EnumerateFilesRecursive(diskLetter + @":\", fileName).FirstOrDefault();
                     if (path != null)
                     {
                         return path;
@@ -248,14 +243,12 @@ namespace TALROTEC
 
         public static string SetOfficeKmsHost(string osppPath, string kmsHost)
         {
-            string result = CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", osppPath, "/sethst:" + kmsHost));
-            return result;
+            return CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", osppPath, "/sethst:" + kmsHost));
         }
 
         public static string ActivateOffice(string osppPath)
         {
-            string result = CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", osppPath, "/act"));
-            return result;
+            return CommandLineUtil.RunCommands(CommandLineUtil.ComposeCommand("cscript", osppPath, "/act"));
         }
     }
 

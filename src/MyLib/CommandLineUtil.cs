@@ -114,9 +114,9 @@ namespace MyLib
                     {
                         proc.Kill();
                         proc.WaitForExit();
-                        var s = $"非同步作業已取消 Asynchronous operation has been canceled";
-                        sb.AppendLine(s);
-                        updateOutputLine?.Invoke(s + Environment.NewLine);
+                        var message = "非同步作業已取消 Asynchronous operation has been canceled";
+                        sb.AppendLine(message);
+                        updateOutputLine?.Invoke(message + Environment.NewLine);
                         return sb.ToString();
                     }
                     var read = proc.StandardOutput.ReadLineAsync();
@@ -130,11 +130,11 @@ namespace MyLib
                 }
                 proc.WaitForExit();
                 // After exit, any output still in the stream is read in one piece and appended.
-                var s2 = proc.StandardOutput.ReadToEnd();
-                if (!string.IsNullOrEmpty(s2))
+                var remainingOutput = proc.StandardOutput.ReadToEnd();
+                if (!string.IsNullOrEmpty(remainingOutput))
                 {
-                    sb.AppendLine(s2);
-                    updateOutputLine?.Invoke(s2 + Environment.NewLine);
+                    sb.AppendLine(remainingOutput);
+                    updateOutputLine?.Invoke(remainingOutput + Environment.NewLine);
                 }
                 return sb.ToString();
             }

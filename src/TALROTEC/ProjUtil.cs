@@ -208,12 +208,12 @@ namespace TALROTEC
                 foreach (string diskLetter in diskLetters)
                 {
                     // Search root dirs: c:\Program Files or c:\ProgramFiles (x86)\Microsoft Office
-                    foreach (string rootDirs in new string[] { diskLetter + @":\Program Files\Microsoft Office", diskLetter + @":\Program Files (x86)\Microsoft Office" })
+                    foreach (string rootDir in new string[] { diskLetter + @":\Program Files\Microsoft Office", diskLetter + @":\Program Files (x86)\Microsoft Office" })
                     {
-                        if (Directory.Exists(rootDirs))
+                        if (Directory.Exists(rootDir))
                         {
                             // Search for office root directories: c:\Program Files\Microsoft Office\Office14\ospp.vbs
-                            foreach (string officeDir in Directory.GetDirectories(rootDirs, "OFFICE*").OrderByDescending(verDir => verDir).ToArray())
+                            foreach (string officeDir in Directory.GetDirectories(rootDir, "OFFICE*").OrderByDescending(verDir => verDir).ToArray())
                             {
                                 string path = Path.Combine(officeDir, fileName);
                                 if (File.Exists(path))
